@@ -29,7 +29,7 @@ public class SetupTests {
     Assert.Equal(1,r.code);Assert.StartsWith("目标目录已存在",r.error);
     r=Programs.Run("Setup.exe","--verify \""+Path.Combine(parent,"new")+"\"");
     Assert.Equal(1,r.code);Assert.StartsWith("安装文件校验失败",r.error);
-    Assert.Empty(Directory.EnumerateFileSystemEntries(parent));
+    Assert.Empty(Directory.EnumerateFileSystemEntries(parent));Directory.Delete(parent);
   }
   // Lays out what Setup.Install() creates, at the paths Mono gives, then runs the uninstaller twice.
   [Fact] public void UninstallRemovesTheInstallAndSkipsWhatIsGone(){
@@ -39,6 +39,6 @@ public class SetupTests {
     File.WriteAllText(Path.Combine(folders[0],"拼多多商家数据处理中心.exe"),"");
     var link=Path.Combine(home,"Desktop","拼多多商家数据处理中心.lnk");Directory.CreateDirectory(Path.GetDirectoryName(link));File.WriteAllText(link,"");
     for(int i=0;i<2;i++){var r=Programs.Run("Uninstall.exe","",null,home);Assert.Equal(0,r.code);Assert.Equal("",r.error);}
-    Assert.False(File.Exists(link));Assert.DoesNotContain(folders,Directory.Exists);
+    Assert.False(File.Exists(link));Assert.DoesNotContain(folders,Directory.Exists);Directory.Delete(home,true);
   }
 }

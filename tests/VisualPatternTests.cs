@@ -39,7 +39,7 @@ public class VisualPatternTests {
   [Fact] public void ExampleFindsTheBuyEntry(){
     var folder=Programs.TempFolder();var files=new[]{"footer","buy","favorite","service"}.Select(n=>Path.Combine(folder,n+".png")).ToArray();
     using(var footer=Footer(20,100,18)){footer.Save(files[0]);var t=Templates(footer,20,100,18);for(int i=0;i<3;i++)t[i].Save(files[i+1]);}
-    var r=Programs.Run("Example.exe",string.Join(" ",files));
+    var r=Programs.Run("Example.exe",string.Join(" ",files));Directory.Delete(folder,true);
     Assert.Equal(0,r.code);Assert.Equal("X=280 Y=18 Width=90 Height=40 Score=1",r.output.Trim());
   }
   [Fact] public void ProductEntryNeedsFavoriteServiceBuyOnOneRow(){
