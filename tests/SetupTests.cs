@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -19,7 +18,7 @@ public class SetupTests {
       form.Shown+=(s,e)=>{((Button)field("install")).PerformClick();timer.Start();};
       Application.Run(form);
     });
-    ui.SetApartmentState(ApartmentState.STA);ui.Start();
+    ui.IsBackground=true;ui.SetApartmentState(ApartmentState.STA);ui.Start();
     Assert.True(ui.Join(60000));
     Assert.StartsWith("安装未完成：安装文件校验失败",status);
   }
