@@ -15,18 +15,21 @@ public class VisualPatternTests {
     return b;
   }
   static Bitmap Cut(Bitmap b,int x,int y,int w,int h){return b.Clone(new Rectangle(x,y,w,h),b.PixelFormat);}
+  // The buy, favorite and service templates, cut from the footer where Footer draws them.
+  static Bitmap[] Templates(Bitmap footer,int favoriteX,int serviceX,int buyY){return new[]{Cut(footer,280,buyY,90,40),Cut(footer,favoriteX-2,18,24,24),Cut(footer,serviceX-2,18,28,28)};}
   [Fact] public void FindsDarkAndLightTemplatesWhereTheyAreDrawn(){
     using(var footer=Footer(20,100,18)){
-      var dark=VisualPattern.Find(footer,Cut(footer,98,18,28,28),false,0,400,0.96);
+      var t=Templates(footer,20,100,18);
+      var dark=VisualPattern.Find(footer,t[2],false,0,400,0.96);
       Assert.Equal(new[]{98,18,28,28},new[]{dark.X,dark.Y,dark.Width,dark.Height});Assert.Equal(1.0,dark.Score);
-      var light=VisualPattern.Find(footer,Cut(footer,280,18,90,40),true,0,400,0.96);
+      var light=VisualPattern.Find(footer,t[0],true,0,400,0.96);
       Assert.Equal(new[]{280,18},new[]{light.X,light.Y});
     }
   }
   [Fact] public void FindReturnsNullForASmallTemplateOutsideTheWindowOrUnderTheMinimum(){
     using(var footer=Footer(20,100,18)){
       Assert.Null(VisualPattern.Find(footer,Cut(footer,18,18,3,4),false,0,400,0.5));
-      var favorite=Cut(footer,18,18,24,24);
+      var favorite=Templates(footer,20,100,18)[1];
       Assert.Null(VisualPattern.Find(footer,favorite,false,40,400,0.96));
       // Sixteen extra dark pixels bring the best score to 800/816.
       using(var g=Graphics.FromImage(favorite))g.FillRectangle(Brushes.Black,0,0,4,4);
@@ -34,7 +37,6 @@ public class VisualPatternTests {
       Assert.NotNull(VisualPattern.Find(footer,favorite,false,0,400,0.97));
     }
   }
-  static Bitmap[] Templates(Bitmap footer,int favoriteX,int serviceX,int buyY){return new[]{Cut(footer,280,buyY,90,40),Cut(footer,favoriteX-2,18,24,24),Cut(footer,serviceX-2,18,28,28)};}
   // Through the example program, as a caller of the library runs it.
   [Fact] public void ExampleFindsTheBuyEntry(){
     var folder=Programs.TempFolder();var files=new[]{"footer","buy","favorite","service"}.Select(n=>Path.Combine(folder,n+".png")).ToArray();
