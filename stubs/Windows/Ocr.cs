@@ -28,8 +28,10 @@ namespace Windows.Media.Ocr {
   static readonly Dictionary<string,string> Tags=new Dictionary<string,string>{{"chi_sim","zh-Hans-CN"},{"eng","en-US"}};
   string code;
   public Language RecognizerLanguage{get;private set;}
+  static List<Language> available;
+  // tesseract is asked once for its languages, which then serve every engine created.
   public static IReadOnlyList<Language> AvailableRecognizerLanguages{get{
-   return Tesseract("--list-langs").Split('\n').Select(x=>x.Trim()).Where(Tags.ContainsKey).Select(x=>new Language(Tags[x])).ToList();
+   return available??(available=Tesseract("--list-langs").Split('\n').Select(x=>x.Trim()).Where(Tags.ContainsKey).Select(x=>new Language(Tags[x])).ToList());
   }}
   public static OcrEngine TryCreateFromLanguage(Language language){
    if(!AvailableRecognizerLanguages.Any(x=>x.LanguageTag==language.LanguageTag))return null;
