@@ -62,15 +62,13 @@ internal class Setup : Form {
     catch{if(Directory.Exists(backup))Directory.Move(backup,target);throw;}
   }
   async Task Install(){
-    Action replace=null;
-    string staging=null,backup=null;
     installing=true;install.Enabled=false;
     // Staging and backup are siblings of Target, so Directory.Move stays on one volume. Separate
     // GUIDs keep them from colliding with each other or with leftovers.
-    staging=Target+".staging-"+Guid.NewGuid().ToString("N");
-    backup=Target+".backup-"+Guid.NewGuid().ToString("N");
+    string staging=Target+".staging-"+Guid.NewGuid().ToString("N");
+    string backup=Target+".backup-"+Guid.NewGuid().ToString("N");
     try{
-      replace=()=>{
+      await Task.Run(()=>{
         ReplaceInstall(Target,staging,backup,Report);
         string uninstaller=Path.Combine(Path.GetDirectoryName(Target),"PddMerchantCenter.Uninstall.exe");
         using(Stream u=Assembly.GetExecutingAssembly().GetManifestResourceStream("Uninstall.exe"))using(FileStream w=File.Create(uninstaller))u.CopyTo(w);
@@ -81,8 +79,7 @@ internal class Setup : Form {
         // The backup is removed only after every step has succeeded. A failed delete does not fail
         // the install.
         if(Directory.Exists(backup))try{Directory.Delete(backup,true);}catch{}
-      };
-      await Task.Run(replace);progress.Value=100;status.Text="安装完成。桌面已创建快捷方式，可以直接登录。";install.Visible=false;launch.Visible=true;done.Visible=true;
+      });progress.Value=100;status.Text="安装完成。桌面已创建快捷方式，可以直接登录。";install.Visible=false;launch.Visible=true;done.Visible=true;
     }catch(Exception e){status.Text="安装未完成："+e.Message+"\r\n请先关闭正在运行的 App 后重试。";install.Enabled=true;if(Directory.Exists(staging))try{Directory.Delete(staging,true);}catch{}}finally{installing=false;}
   }
 }
