@@ -72,8 +72,8 @@ internal class Setup : Form {
         ReplaceInstall(Target,staging,backup,Report);
         string uninstaller=Path.Combine(Path.GetDirectoryName(Target),"PddMerchantCenter.Uninstall.exe");
         using(Stream u=Assembly.GetExecutingAssembly().GetManifestResourceStream("Uninstall.exe"))using(FileStream w=File.Create(uninstaller))u.CopyTo(w);
-        Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"拼多多商家数据处理中心.lnk"),Path.Combine(Target,Exe),Target);
-        string programs=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs",Product);Directory.CreateDirectory(programs);Shortcut(Path.Combine(programs,"拼多多商家数据处理中心.lnk"),Path.Combine(Target,Exe),Target);
+        Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),Product+".lnk"),Path.Combine(Target,Exe),Target);
+        string programs=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs",Product);Directory.CreateDirectory(programs);Shortcut(Path.Combine(programs,Product+".lnk"),Path.Combine(Target,Exe),Target);
         // The path is quoted so that spaces in it survive when the command is run.
         using(var key=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\PddMerchantCenter")){key.SetValue("DisplayName",Product);key.SetValue("DisplayVersion","5.6.6");key.SetValue("Publisher",Product);key.SetValue("InstallLocation",Target);key.SetValue("UninstallString","\""+uninstaller+"\"");key.SetValue("DisplayIcon",Path.Combine(Target,Exe));key.SetValue("NoModify",1);key.SetValue("NoRepair",1);}
         // The backup is removed only after every step has succeeded. A failed delete does not fail

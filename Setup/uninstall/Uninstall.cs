@@ -9,7 +9,7 @@ internal class Uninstall {
     try{
       string target=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","PddMerchantCenter");
       if(Directory.Exists(target))Directory.Delete(target,true);
-      string link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"拼多多商家数据处理中心.lnk");
+      string link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),Product+".lnk");
       if(File.Exists(link))File.Delete(link);
       string programs=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs",Product);
       if(Directory.Exists(programs))Directory.Delete(programs,true);
